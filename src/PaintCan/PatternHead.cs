@@ -29,6 +29,9 @@ namespace PaintCan
 
         public void Restore()
         {
+            // Destroy takes effect at the end of the frame, so LateUpdate is stopped from switching
+            // the damage colouring off again before then.
+            enabled = false;
             if (head == null) return;
             if (original != null) head.sprite = original;
             // Damage colouring comes back for the plain head, as the pattern switched it off.
