@@ -24,9 +24,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -64,7 +62,7 @@ namespace BepInEx.Bootstrap
                 {
                     var meta = type.GetCustomAttribute<BepInPlugin>();
                     if (meta == null || PluginInfos.ContainsKey(meta.GUID)) continue;
-                    var info = new PluginInfo { Metadata = meta, Location = path };
+                    var info = new PluginInfo();
                     PluginInfos[meta.GUID] = info;
                     var holder = new GameObject(meta.Name);
                     UnityEngine.Object.DontDestroyOnLoad(holder);
@@ -78,10 +76,10 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
+        private readonly string source;
+        public ManualLogSource(string sourceName) { source = sourceName; }
 
-        private void Log(string level, object data) => Console.WriteLine("[" + level + " : " + SourceName + "] " + data);
+        private void Log(string level, object data) => Console.WriteLine("[" + level + " : " + source + "] " + data);
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogDebug(object data) => Log("Debug", data);
@@ -153,7 +151,7 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
+            path = configPath;
             if (!File.Exists(configPath)) return;
             var section = "";
             foreach (var raw in File.ReadAllLines(configPath))
@@ -165,7 +163,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath { get; }
+        private readonly string path;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -179,7 +177,7 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             var lines = new List<string>();
             foreach (var group in entries.GroupBy(e => e.Definition.Section))
             {
@@ -188,7 +186,7 @@ namespace BepInEx.Configuration
                     lines.AddRange(new[] { "", "## " + e.Description, "# Setting type: " + e.BoxedValue.GetType().Name, e.Definition.Key + " = " + e.GetSerializedValue() });
                 lines.Add("");
             }
-            File.WriteAllLines(ConfigFilePath, lines);
+            File.WriteAllLines(path, lines);
         }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() =>

@@ -277,7 +277,6 @@ namespace UnityEngine
         private static Vector3 Inverse(Vector3 s) => new Vector3(1 / s.x, 1 / s.y, 1 / s.z);
 
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
-        public Transform GetChild(int i) => children[i];
 
         public bool IsChildOf(Transform p)
         {

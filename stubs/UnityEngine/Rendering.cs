@@ -58,7 +58,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public bool isReadable { get; private set; } = true;
+        private bool readable = true;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
@@ -69,7 +69,7 @@ namespace UnityEngine
 
         private void Readable()
         {
-            if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable.");
+            if (!readable) throw new UnityException("Texture '" + name + "' is not readable.");
         }
 
         public void SetPixels32(Color32[] colors) { Readable(); Array.Copy(colors, pixels, pixels.Length); }
@@ -96,7 +96,7 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
-            if (makeNoLongerReadable) isReadable = false;
+            if (makeNoLongerReadable) readable = false;
         }
     }
 
@@ -179,17 +179,17 @@ namespace UnityEngine
         private Color startColour = Color.white;
         private bool emitting = true;
 
-        public bool isPlaying { get; private set; }
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public int particleCount => particles.Count(p => p.dies > Time.time);
 
-        public void Play() => isPlaying = true;
+        /// <summary>Emitted particles live out their lifetime whether it plays or not.</summary>
+        public void Play() { }
 
         public void Emit(EmitParams e, int count)
         {
             for (var i = 0; i < count; i++)
-                particles.Add(new Particle { startColor = e.startColor, position = e.position, dies = Time.time + e.startLifetime });
+                particles.Add(new Particle { startColor = e.startColor, dies = Time.time + e.startLifetime });
         }
 
         public int GetParticles(Particle[] into)
@@ -223,7 +223,6 @@ namespace UnityEngine
         public struct Particle
         {
             public Color32 startColor;
-            public Vector3 position;
             internal float dies;
         }
     }

@@ -35,7 +35,9 @@ public class PunchTests
         Assert.Equal(Color.white, World.Part<SpriteRenderer>(player, "Eyes").color);
 
         Assert.Contains(player.GetComponent<AudioSource>().lastPlayed, player.GetComponentInChildren<PunchForce>().clips);
-        Assert.True(Resources.FindObjectsOfTypeAll<ParticleSystem>().Single(s => s.name == "PaintCan Spray").particleCount > 0);
+        var specks = new ParticleSystem.Particle[100];
+        var count = Resources.FindObjectsOfTypeAll<ParticleSystem>().Single(s => s.name == "PaintCan Spray").GetParticles(specks);
+        Assert.True(specks.Take(count).Count(s => s.startColor.Equals((Color32)paint.color)) >= 34);
         Assert.NotEmpty(Resources.FindObjectsOfTypeAll<Splash>());
         Assert.NotEqual(offer, World.Offer);
         Engine.Frames(90);
