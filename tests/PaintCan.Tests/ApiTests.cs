@@ -15,9 +15,7 @@ public class ApiTests
         Palette.Give(plain, 1);
         var pattern = Pattern.Of(World.PunchFor(patterned, m => Pattern.Of(m) != null));
         var font = World.Digits(1).fontSharedMaterial;
-        var texture = new Texture2D(256, 128, TextureFormat.RGBA32, false);
-        texture.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 256 * 128).ToArray());
-        var shape = Sprite.Create(texture, new Rect(0, 0, 256, 128), new Vector2(0.5f, 0.5f));
+        var shape = World.Shape(true, new Color32(255, 255, 255, 255), 256, 128);
 
         Assert.True(PaintCanApi.HandlesTeams);
         var sprite = PaintCanApi.PatternedSprite(patterned, shape);

@@ -8,14 +8,6 @@ namespace PaintCan.Tests;
 
 public class PatternTests
 {
-    private static Sprite Shape(bool readable, Color32 colour)
-    {
-        var texture = new Texture2D(32, 32, TextureFormat.RGBA32, false);
-        texture.SetPixels32(Enumerable.Repeat(colour, 32 * 32).ToArray());
-        texture.Apply(false, !readable);
-        return Sprite.Create(texture, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 32f);
-    }
-
     /// <summary>An unreadable texture's pixels, read back through a render texture.</summary>
     private static Color32[] Pixels(Texture texture)
     {
@@ -77,8 +69,8 @@ public class PatternTests
         // The leopard is the same on every wear; a readable head reads straight, with the same result.
         var leopard = Pattern.ByToken("LEOPARD");
         var red = new Color32(255, 0, 0, 200);
-        var straight = Pixels(leopard.Head(Shape(true, red), 64).texture);
-        Assert.Equal(straight, Pixels(leopard.Head(Shape(false, red), 64).texture));
+        var straight = Pixels(leopard.Head(World.Shape(true, red, 32, 32), 64).texture);
+        Assert.Equal(straight, Pixels(leopard.Head(World.Shape(false, red, 32, 32), 64).texture));
         Assert.All(straight, c => Assert.True(c.g == 0 && c.b == 0 && c.a == 200));
         Assert.Contains(straight, c => c.r == 178);
         Assert.Contains(straight, c => c.r == 32);

@@ -76,6 +76,15 @@ internal static class World
         return Can;
     }
 
+    /// <summary>A sprite of one colour, its texture readable or not.</summary>
+    public static Sprite Shape(bool readable, Color32 colour, int width, int height)
+    {
+        var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
+        texture.SetPixels32(Enumerable.Repeat(colour, width * height).ToArray());
+        texture.Apply(false, !readable);
+        return Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f));
+    }
+
     public static object Private(object o, string name) =>
         o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
