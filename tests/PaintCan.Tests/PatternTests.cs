@@ -27,7 +27,7 @@ public class PatternTests
     {
         World.Fresh();
         var player = World.Join(0);
-        var font = World.Digits(0).fontSharedMaterial;
+        var font = Resources.FindObjectsOfTypeAll<Material>().First(m => m.name == "LiberationSans SDF Material");
         Engine.Frames(30);
         var pattern = Pattern.Of(World.PunchFor(player, m => Pattern.Of(m) != null));
         var head = World.Part<SpriteRenderer>(player, "headRenderer");

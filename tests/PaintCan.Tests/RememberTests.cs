@@ -10,10 +10,6 @@ public class RememberTests
 {
     private static readonly string SaveFile = Path.Combine(World.ConfigFolder, "PaintCan.colours.txt");
 
-    /// <summary>What a new start has: no picks yet.</summary>
-    private static void ForgetPicks() =>
-        Array.Fill((int[])typeof(Palette).GetField("slotColour", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), -1);
-
     private static string Token(int index) =>
         ((string[])typeof(Palette).GetField("tokens", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[index];
 
@@ -28,7 +24,7 @@ public class RememberTests
 
         UnityEngine.Object.DestroyImmediate(player.gameObject);
         ControllerHandler.Instance.players.Clear();
-        ForgetPicks();
+        World.ForgetPicks();
         UnityEngine.Object.DestroyImmediate(Palette.Get(Palette.Count - 1));
         Palette.Load();
         player = World.Join(0);
@@ -44,7 +40,7 @@ public class RememberTests
         var player = World.Join(0);
         World.PunchFor(player, m => true);
         Assert.Equal("NOPE\nCANDY\n", File.ReadAllText(SaveFile));
-        ForgetPicks();
+        World.ForgetPicks();
         Palette.Load();
         Assert.Equal(1, Palette.Current(1));
 
@@ -57,7 +53,7 @@ public class RememberTests
         Assert.Equal(2, Palette.Current(2));
 
         Plugin.RememberColours.Value = false;
-        ForgetPicks();
+        World.ForgetPicks();
         Palette.Give(player, 5);
         Plugin.RememberColours.Value = true;
         Assert.Equal(new[] { Token(5), "-", "-", "-" }, File.ReadAllLines(SaveFile));

@@ -17,7 +17,7 @@ internal static class World
     public static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "paintcan-tests-" + Environment.ProcessId);
     public static string StartLog { get; private set; }
 
-    /// <summary>The lobby with nobody in it, no network match, team colours and remembering off, and a can.</summary>
+    /// <summary>The lobby with nobody in it and no picks, no network match, team colours and remembering off, and a can.</summary>
     public static void Fresh()
     {
         if (StartLog == null)
@@ -38,8 +38,13 @@ internal static class World
         Plugin.RememberColours.Value = false;
         foreach (var p in ControllerHandler.Instance.players) UnityEngine.Object.DestroyImmediate(p.gameObject);
         ControllerHandler.Instance.players.Clear();
+        ForgetPicks();
         Engine.Frames(15);
     }
+
+    /// <summary>What a new start has: no picks yet.</summary>
+    public static void ForgetPicks() =>
+        Array.Fill((int[])typeof(Palette).GetField("slotColour", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), -1);
 
     /// <summary>A setting changed as the in-game config manager changes it.</summary>
     public static void Set(string guid, string key, object value) =>
