@@ -59,19 +59,23 @@ public class SetColorWhenDamaged : MonoBehaviour
     public Color startColor;
     public Material startMat;
     private HealthHandler health;
+    private SpriteRenderer sprite;
+    private MeshRenderer mesh;
 
     private void Awake()
     {
         health = GetComponentInParent<HealthHandler>();
-        if (GetComponent<SpriteRenderer>() is { } sprite) startColor = sprite.color;
-        if (GetComponent<MeshRenderer>() is { } mesh) startMat = mesh.sharedMaterial;
+        sprite = GetComponent<SpriteRenderer>();
+        mesh = GetComponent<MeshRenderer>();
+        if (sprite != null) startColor = sprite.color;
+        if (mesh != null) startMat = mesh.sharedMaterial;
     }
 
     private void Update()
     {
         var hit = health != null && health.sinceDamage < 0.1f;
-        if (GetComponent<SpriteRenderer>() is { } sprite) sprite.color = hit ? Color.white : startColor;
-        if (GetComponent<MeshRenderer>() is { } mesh && !hit) mesh.sharedMaterial = startMat;
+        if (sprite != null) sprite.color = hit ? Color.white : startColor;
+        if (mesh != null && !hit) mesh.sharedMaterial = startMat;
     }
 }
 
