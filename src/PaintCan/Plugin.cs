@@ -651,7 +651,7 @@ namespace PaintCan
             {
                 // Sprites flash from a start colour and meshes from a start material, so each gets
                 // its own kind.
-                if (c.GetComponent<SpriteRenderer>() != null && c.tag != "DontChangeColor") c.startColor = col;
+                if (c.GetComponent<SpriteRenderer>() != null && !InWeapons(c.transform) && c.tag != "DontChangeColor") c.startColor = col;
                 if (c.GetComponent<MeshRenderer>() != null) c.startMat = mat;
             }
 

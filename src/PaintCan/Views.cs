@@ -57,6 +57,7 @@ namespace PaintCan
             //Renderers that flash on damage get their start colour set instead
             foreach (SetColorWhenDamaged s in GetComponentsInChildren<SetColorWhenDamaged>(true))
                 if (s.GetComponent<SpriteRenderer>() != null
+                    && !Palette.InWeapons(s.transform)
                     && s.transform.tag != "DontChangeColor")
                     flashers.Add(s);
             // Sprites under weapons, tagged DontChangeColor, or carrying SetColorWhenDamaged are
