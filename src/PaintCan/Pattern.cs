@@ -298,9 +298,9 @@ namespace PaintCan
         private static Material Textured(Texture2D tex, string name)
         {
             ControllerHandler handler = ControllerHandler.Instance;
-            // Returns null until the game's player colours exist; Lines and Paint then stay null
-            // and are retried on the next access.
-            if (handler == null || handler.colors == null || handler.colors.Length == 0) return null;
+            // Returns null until the game's player colours exist, destroying the texture drawn for it;
+            // Lines and Paint then stay null and are retried on the next access.
+            if (handler == null || handler.colors == null || handler.colors.Length == 0) { UnityEngine.Object.Destroy(tex); return null; }
             Material m = new Material(handler.colors[0]);
             m.name = name;
             m.mainTexture = tex;
