@@ -57,14 +57,13 @@ internal class Can : MonoBehaviour
     /// <summary>Builds the can in the lobby.</summary>
     public static Can Build(Transform map)
     {
-        const float Scale = 0.75f;
         var layer = PickLayer(map);
 
         FindBaseMaterial(map);
         var go = new GameObject("PaintCan") { layer = layer };
         go.transform.SetParent(map, false);
-        go.transform.position = new Vector3(0f, -8f, 10f);
-        go.transform.localScale = Vector3.one * Scale;
+        go.transform.position = new Vector3(0f, Plugin.CanY, Plugin.CanZ);
+        go.transform.localScale = Vector3.one * Plugin.CanSize;
         var root = go.transform;
 
         var can = go.AddComponent<Can>();
@@ -115,7 +114,7 @@ internal class Can : MonoBehaviour
         go.AddComponent<BoxCollider>().size = new Vector3(1.07f, 1.28f, 1.07f);
 
         var rig = go.AddComponent<Rigidbody>();
-        rig.mass = 55f;
+        rig.mass = Plugin.CanMass;
         rig.drag = 0.3f;
         rig.angularDrag = 0.8f;
         // Position X is frozen and rotation only about X is allowed, so the can stays in the
@@ -380,7 +379,7 @@ internal class Can : MonoBehaviour
         // The splash flies in the direction from the fist to the hit point; with no fist it has no
         // push.
         var launch = fist != null ? point - fist.transform.position : Vector3.zero;
-        Splash.Burst(point, launch, colours, 0.75f, transform.parent);
+        Splash.Burst(point, launch, colours, Plugin.CanSize, transform.parent);
 
         Offer(Palette.NextOffer(offer));
 
