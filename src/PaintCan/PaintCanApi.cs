@@ -24,7 +24,7 @@ public static class PaintCanApi
     {
         var pattern = Worn(player);
         // The sprite is made at 192, whatever size the shape itself has.
-        return pattern == null || shape == null ? null : pattern.Head(shape, 192);
+        return pattern == null || shape == null ? null : pattern.Head(shape, Pattern.ApiSpriteSize);
     }
 
     /// <summary>Queues a shape to be prepared ahead of use.</summary>
