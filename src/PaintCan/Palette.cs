@@ -454,16 +454,16 @@ namespace PaintCan
             int extras = cycle.Length;
             // Positions 0 to 3 of the cycle never move. Random.Range with ints excludes its upper
             // bound, so i + 1 lets an entry stay where it is.
-            for (int i = extras - 1; i > 4; i--)
+            for (int i = extras - 1; i > FixedOffers; i--)
             {
-                int j = UnityEngine.Random.Range(4, i + 1);
+                int j = UnityEngine.Random.Range(FixedOffers, i + 1);
                 int t = cycle[i]; cycle[i] = cycle[j]; cycle[j] = t;
             }
             // The first extra after a reshuffle isn't the one just offered.
-            if (extras > 5 && cycle[4] == last)
+            if (extras > FixedOffers + 1 && cycle[FixedOffers] == last)
             {
-                int j = UnityEngine.Random.Range(5, extras);
-                cycle[4] = cycle[j]; cycle[j] = last;
+                int j = UnityEngine.Random.Range(FixedOffers + 1, extras);
+                cycle[FixedOffers] = cycle[j]; cycle[j] = last;
             }
         }
 
