@@ -375,7 +375,7 @@ namespace PaintCan
 
             // Team shades where a team plays in a game colour, plain ones where it doesn't.
             // They go in last, so the palette's own indices don't move.
-            for (int fam = 0; fam < 5; fam++)
+            for (int fam = 0; fam < SFQoL.TeamPalette.Families; fam++)
                 for (int shade = 0; shade < 2; shade++)
                 {
                     int gs = SFQoL.TeamPalette.GameSlot(fam);
@@ -500,7 +500,7 @@ namespace PaintCan
         public static Material TeamMat(int family, int shade)
         {
             // The shade must be 0 or 1. Any other value reads outside this family's pair.
-            if (!Ensure() || family < 0 || family >= 5) return null;
+            if (!Ensure() || family < 0 || family >= SFQoL.TeamPalette.Families) return null;
             return mats[normalCount + family * 2 + shade];
         }
 
@@ -510,15 +510,14 @@ namespace PaintCan
             int rel = index - normalCount;
             // Shade is meaningful only when the return value is 0 or more.
             shade = rel >= 0 ? rel % 2 : 0;
-            return rel >= 0 && rel / 2 < 5 ? rel / 2 : -1;
+            return rel >= 0 && rel / 2 < SFQoL.TeamPalette.Families ? rel / 2 : -1;
         }
 
         private static int NextTeamOffer(int current)
         {
             // 5 families with 2 shades each, matching the layout built in Ensure.
-            int span = 5 * 2;
-            int cf;
-            int cur = TeamEntry(current, out cf) >= 0 ? current - normalCount : -1;
+            int span = SFQoL.TeamPalette.Families * 2;
+            int cur = TeamEntry(current, out _) >= 0 ? current - normalCount : -1;
             for (int i = 1; i <= span; i++)
             {
                 // The double modulo keeps t at 0 or above. When current isn't a team entry, cur is
