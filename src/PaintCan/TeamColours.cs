@@ -88,15 +88,15 @@ namespace PaintCan
             foreach (Controller c in h.players)
             {
                 if (c == null) continue;
-                int team = State.FamilyOf(c, h.players, out int shade);
-                if (team < 0) continue;
-                Material mat = Palette.TeamMat(team, shade);
+                int family = State.FamilyOf(c, h.players, out int shade);
+                if (family < 0) continue;
+                Material mat = Palette.TeamMat(family, shade);
                 var info = c.GetComponent<CharacterInformation>();
                 // Paint is put on only when it differs, so a player is not repainted every frame.
                 if (mat != null && info != null && info.myMaterial != mat)
                 {
                     Palette.Wear(c, mat);
-                    Plugin.Log.LogDebug($"P{c.playerID + 1} wears team {SFQoL.TeamPalette.ShadeNames[team, shade]}");
+                    Plugin.Log.LogDebug($"P{c.playerID + 1} wears team {SFQoL.TeamPalette.ShadeNames[family, shade]}");
                 }
             }
         }
