@@ -155,9 +155,9 @@ namespace PaintCan
                         float ax = col + shift + 0.12f * (Hash(col, wq, 9) - .5f);
                         float ay = row + 0.12f * (Hash(col, wq, 10) - .5f);
                         float rInk = 0.04f + 0.04f * Hash(col, wq, 11);
-                        float iax = (p - ax) / (1f + 0.5f * Hash(col, wq, 12));
-                        float jax = q - ay;
-                        core = Mathf.Min(core, Mathf.Sqrt(iax * iax + jax * jax) - rInk);
+                        float inkDx = (p - ax) / (1f + 0.5f * Hash(col, wq, 12));
+                        float inkDy = q - ay;
+                        core = Mathf.Min(core, Mathf.Sqrt(inkDx * inkDx + inkDy * inkDy) - rInk);
                     }
 
                     float dx = p - cx, dy = q - cy;
@@ -172,32 +172,32 @@ namespace PaintCan
                                        + 0.07f * Mathf.Sin(3f * baseAngle + 2f * phase));
                     if (dist < r * 0.85f) center = true;
                     // Gives 3, 4 or 5 petals; 2.999 keeps a hash near 1 from reaching 6.
-                    int P = 3 + (int)(Hash(col, wq, 5) * 2.999f);
-                    float H = 2f * Mathf.PI / P;
-                    int k = Mathf.FloorToInt((baseAngle - phase) / H);
+                    int petals = 3 + (int)(Hash(col, wq, 5) * 2.999f);
+                    float petalAngle = 2f * Mathf.PI / petals;
+                    int k = Mathf.FloorToInt((baseAngle - phase) / petalAngle);
                     // The modulo is made non-negative, since k can be negative from a negative
                     // angle.
-                    k = ((k % P) + P) % P;
-                    float ang = baseAngle - phase - Mathf.Floor((baseAngle - phase) / H) * H;
+                    k = ((k % petals) + petals) % petals;
+                    float ang = baseAngle - phase - Mathf.Floor((baseAngle - phase) / petalAngle) * petalAngle;
                     // Hashing with col * 7 + k gives each petal of a rosette its own width.
-                    float half_ = 0.5f * H * (0.6f + 0.28f * Hash(col * 7 + k, wq, 6));
-                    float da = Mathf.Abs(ang - 0.5f * H);
+                    float halfArc = 0.5f * petalAngle * (0.6f + 0.28f * Hash(col * 7 + k, wq, 6));
+                    float da = Mathf.Abs(ang - 0.5f * petalAngle);
                     // Dividing by 0.28 scales the stroke with the rosette's radius, so smaller
                     // rosettes get thinner rings.
                     float thick = (0.06f + 0.035f * Hash(col * 7 + k, wq, 7)) * r0 / 0.28f;
                     // A slight wobble, so the ring isn't a perfect curve.
                     float u = dist - r + 0.012f * Mathf.Sin(11f * baseAngle + phase);
                     float petal;
-                    if (da < half_)
+                    if (da < halfArc)
                     {
-                        float b = da / half_;
+                        float b = da / halfArc;
                         // Inside the petal's arc, the distance to the ring, with the stroke
                         // tapering towards the petal's ends.
                         petal = Mathf.Abs(u) - thick * (1f - 0.45f * b * b);
                     }
                     else
                     {
-                        float s = r * (da - half_);
+                        float s = r * (da - halfArc);
                         // Beyond the arc, the distance to the petal's end, so gaps between petals
                         // stay open.
                         petal = Mathf.Sqrt(u * u + s * s) - thick * 0.55f;
