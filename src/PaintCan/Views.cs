@@ -89,13 +89,13 @@ namespace PaintCan
         private void LateUpdate()
         {
             Color c = Palette.RainbowColour;
-            Color head = HeadColour(c);
+            Color headColour = HeadColour(c);
             foreach (SpriteRenderer r in sprites)
-                if (r != null) r.color = r == this.head ? head : c;
+                if (r != null) r.color = r == head ? headColour : c;
             foreach (SetColorWhenDamaged s in flashers)
                 if (s != null)
-                    s.startColor = this.head != null && s.gameObject == this.head.gameObject
-                        ? head : c;
+                    s.startColor = head != null && s.gameObject == head.gameObject
+                        ? headColour : c;
             foreach (BlockAnimation b in blocks)
             {
                 if (b == null) continue;
