@@ -37,11 +37,11 @@ internal class Can : MonoBehaviour
         new(0.42f, 0.38f, 0.07f),
     };
 
-    private static UnityEngine.Material baseMat;
+    private static Material baseMat;
     private static Material[] rainbowPaint;
 
     // One tinted instance per colour, shared by every can.
-    private static readonly Dictionary<Color, UnityEngine.Material> tinted = new();
+    private static readonly Dictionary<Color, Material> tinted = new();
 
     private Rigidbody rig;
     private Transform bail;
@@ -168,7 +168,7 @@ internal class Can : MonoBehaviour
     {
         // Runs once; every later can reuses the material found here.
         if (baseMat != null) return;
-        foreach (var m in Resources.FindObjectsOfTypeAll<UnityEngine.Material>())
+        foreach (var m in Resources.FindObjectsOfTypeAll<Material>())
         {
             if (m.name == "WeaponMaterial") { baseMat = m; break; }
         }
@@ -184,12 +184,12 @@ internal class Can : MonoBehaviour
         tinted.Clear();
     }
 
-    private static UnityEngine.Material Tint(Color c)
+    private static Material Tint(Color c)
     {
         // A cached entry whose material Unity has destroyed compares equal to null and is rebuilt.
         if (tinted.TryGetValue(c, out var cached) && cached != null) return cached;
 
-        var mat = new UnityEngine.Material(baseMat)
+        var mat = new Material(baseMat)
         {
             name = $"PaintCan {ColorUtility.ToHtmlStringRGB(c)}",
             color = c,
@@ -199,7 +199,7 @@ internal class Can : MonoBehaviour
         return mat;
     }
 
-    private static Renderer Part(Transform parent, PrimitiveType type, Vector3 pos, Vector3 scale, UnityEngine.Material mat, bool faceCamera = false)
+    private static Renderer Part(Transform parent, PrimitiveType type, Vector3 pos, Vector3 scale, Material mat, bool faceCamera = false)
     {
         var go = GameObject.CreatePrimitive(type);
         // DestroyImmediate takes the collider away before the part is parented, so it never
@@ -319,12 +319,12 @@ internal class Can : MonoBehaviour
     }
 
     /// <summary>Paints the paint parts to show the offered material and returns the main paint material.</summary>
-    private UnityEngine.Material SetPaint(UnityEngine.Material playerMat)
+    private Material SetPaint(Material playerMat)
     {
         // The rainbow swirls are built once per run and shared by every can.
         if (playerMat == Palette.RainbowMat && rainbowPaint == null)
         {
-            rainbowPaint = new UnityEngine.Material[Drips.Length];
+            rainbowPaint = new Material[Drips.Length];
             for (var i = 0; i < Drips.Length; i++) rainbowPaint[i] = Palette.MakeSwirl((float)i / Drips.Length);
         }
         if (playerMat == Palette.RainbowMat && rainbowPaint[0] != null)
@@ -352,9 +352,9 @@ internal class Can : MonoBehaviour
     }
 
     /// <summary>Eight tints around the hue wheel for the splash.</summary>
-    private static UnityEngine.Material[] RainbowSplash()
+    private static Material[] RainbowSplash()
     {
-        var mats = new UnityEngine.Material[8];
+        var mats = new Material[8];
         for (var i = 0; i < mats.Length; i++) mats[i] = Tint(Palette.Hue((float)i / mats.Length));
         return mats;
     }
