@@ -160,7 +160,7 @@ internal class Can : MonoBehaviour
         var knob = Part(bail, PrimitiveType.Cylinder,
             new Vector3(0f, BailRadius, 0f), new Vector3(0.11f, 0.15f, 0.11f), Tint(GripTone));
         knob.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-        return bail.transform;
+        return bail;
     }
 
     // Look the material up by name rather than take whatever a scene object happens to have on it.
