@@ -184,7 +184,7 @@ internal static class TeamPalette
     /// <summary>
     /// Pow is not defined for negatives, so the sign is carried through by hand.
     /// </summary>
-    private static float Cbrt(float x) => x < 0f ? -Mathf.Pow(-x, 0.33333334f) : Mathf.Pow(x, 0.33333334f);
+    private static float Cbrt(float x) => x < 0f ? -Mathf.Pow(-x, 1f / 3f) : Mathf.Pow(x, 1f / 3f);
 
     /// <summary>The colour in the Oklab space, for perceptual distances.</summary>
     public static Vector3 OkLab(Color c)
